@@ -73,7 +73,7 @@ namespace CMAN
                 } else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) {
                     // On Linux the last column looks like "1234/name", so the part before the
                     // slash is the id.
-                    var result = int.Parse(Bash($"netstat -lnup | grep \":{server.Port}\"").Split(" ", StringSplitOptions.RemoveEmptyEntries).Last().Trim().Split('/').First());
+                    var result = int.Parse(Bash($"netstat -lnup | grep \":{server.Port}\"").Trim().Split(" ", StringSplitOptions.RemoveEmptyEntries).Last().Trim().Split('/').First());
                     server.Logger.WriteVerbose("GETPID result is " + result.ToString());
                     return result;
                 }

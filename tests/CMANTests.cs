@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using NCrontab;
 using SharedLibraryCore;
@@ -94,6 +96,17 @@ public class CMANTests
         await Load(Job("* * * * * *", "@reboot", true, null));
 
         WaitFor(() => Log(0).Contains("[0] ERROR Unkown built in command $reboot"));
+    }
+
+    [Fact]
+    public async Task ProcessInfoNamesTheProcessHoldingTheServerPort() {
+        // The test's own process stands for the game server's, holding its UDP port.
+        using var gameServer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        AddServer("127.0.0.1", ((IPEndPoint)gameServer.Client.LocalEndPoint).Port, Server.Game.IW4, 0);
+
+        await Load(Job("* * * * * *", "@processinfo", true, null));
+
+        WaitFor(() => Log(0).Any(line => line.EndsWith($"has PID {Environment.ProcessId}")));
     }
 
     [Fact]
