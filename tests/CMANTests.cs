@@ -15,6 +15,8 @@ public class CMANTests
     private readonly string folder = Directory.CreateTempSubdirectory().FullName;
     private readonly Manager manager = new Manager();
 
+    private string Stored => Path.Combine(folder, "Configuration", "CronManager.json");
+
     private Server AddServer(string ip, int port, Server.Game game, int clientNum) {
         var server = new Server(manager, ip, port, game, clientNum);
         manager.Servers.Add(server);
@@ -25,10 +27,9 @@ public class CMANTests
     /// Stores the given jobs, if any, as CronManager.json, then loads the plug-in.
     /// </summary>
     private Task Load(params string[] jobs) {
-        var stored = Path.Combine(folder, "Configuration", "CronManager.json");
         if (jobs.Length > 0) {
-            Directory.CreateDirectory(Path.GetDirectoryName(stored));
-            File.WriteAllText(stored, $"{{\"CronJobs\": [{string.Join(",", jobs)}]}}");
+            Directory.CreateDirectory(Path.GetDirectoryName(Stored));
+            File.WriteAllText(Stored, $"{{\"CronJobs\": [{string.Join(",", jobs)}]}}");
         }
         IPlugin plugin = new CMAN.CMAN(new ConfigurationHandlerFactory(folder));
         return plugin.OnLoadAsync(manager);
@@ -54,7 +55,7 @@ public class CMANTests
     public async Task FirstStartSavesAndLoadsTheDefaultJobs() {
         await Load();
 
-        var stored = File.ReadAllText(Path.Combine(folder, "Configuration", "CronManager.json"));
+        var stored = File.ReadAllText(Stored);
         Assert.Contains("\"command\": \"say \\\"TEST\\\"\"", stored);
         Assert.Contains("\"game\": \"IW4\"", stored);
         Assert.Contains("[0] INFO Got 3 Jobs!", Log(0));
