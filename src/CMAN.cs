@@ -83,6 +83,8 @@ namespace CMAN
         }
 
         System.Threading.Tasks.Task IPlugin.OnUnloadAsync() {
+            jobs.ForEach(job => job.Stop());
+            jobs.Clear();
             return System.Threading.Tasks.Task.CompletedTask;
         }
 

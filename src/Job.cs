@@ -26,6 +26,8 @@ namespace CMAN
         private IManager manager;
 
         private bool firstTick = true;
+        private DateTime occurrence;
+        private bool stopped;
 
         public Job(JobCFGHelper cfg, IManager manager) {
             cronString = cfg.cron;
@@ -46,20 +48,47 @@ namespace CMAN
         }
 
         internal void setTimer() {
-            // Delay until the next match; a pattern firing every five seconds yields a value
-            // between zero and five seconds.
-            var nextOccurence = crontab.GetNextOccurrence(DateTime.Now) - DateTime.Now;
+            if (stopped) {
+                return;
+            }
+            // Delay until the next match after both now and the occurrence just run, so an early
+            // tick cannot run that occurrence twice; a pattern firing every five seconds yields a
+            // value between zero and five seconds.
+            var now = DateTime.Now;
+            occurrence = crontab.GetNextOccurrence(now > occurrence ? now : occurrence);
+            var nextOccurence = occurrence - now;
             // An infinite period makes the timer fire once; Tick re-arms it with a new timer.
             var interval = new TimeSpan(0, 0, 0, 0, -1);
             if (firstTick) {
                 manager.GetLogger(0).WriteInfo($"First tick for {this.ToString()} is in {nextOccurence.ToString()}");
                 firstTick = false;
             }
-            timer = new Timer(Tick, new stateHelper() { caller = this }, nextOccurence, interval);
+            timer = new Timer(TryTick, new stateHelper() { caller = this }, nextOccurence, interval);
+        }
+
+        /// <summary>
+        /// Stops the timer; a tick already running does not re-arm it.
+        /// </summary>
+        internal void Stop() {
+            stopped = true;
+            timer.Dispose();
         }
 
         public override string ToString() {
             return base.ToString() + $" CRON pattern: \"{cronString}\", Command: \"{gameCMD}\", ignorePlayers: \"{ignorePlayers}\" and game: \"{game}\"";
+        }
+
+        /// <summary>
+        /// Runs a tick; a failure is logged and the job re-armed, so it neither ends the host nor
+        /// stops the job.
+        /// </summary>
+        private void TryTick(object state) {
+            try {
+                Tick(state);
+            } catch (Exception e) {
+                manager.GetLogger(0).WriteError($"*TICK* failed for {this.ToString()}: {e.Message}");
+                setTimer();
+            }
         }
 
         private void Tick(object state) {
@@ -113,8 +142,7 @@ namespace CMAN
                     }
                 }
             }
-            // Re-arms from inside the tick, so an exception earlier in the tick stops this job
-            // from firing again.
+            // Re-arms once the tick is done; TryTick re-arms after a failed one.
             _this.setTimer();
         }
 
@@ -123,7 +151,7 @@ namespace CMAN
             if (pid <= 0) {
                 return;
             }
-            var process = Process.GetProcessById(pid);
+            using var process = Process.GetProcessById(pid);
             manager.GetLogger(0).WriteInfo($"Server {server.Hostname} is running as {process.ProcessName} @{process.MachineName} and has PID {pid}");
         }
 

@@ -24,14 +24,13 @@ namespace CMAN
         }
 
         /// <summary>
-        /// Wraps the command in double quotes, so any quotes inside the command change how bash
-        /// splits it.
+        /// Hands the command to bash as one argument, so bash alone splits it and reads its quotes.
         /// </summary>
         public static string Bash(this string cmd) {
-            var proc = new Process() {
+            using var proc = new Process() {
                 StartInfo = new ProcessStartInfo() {
                     FileName = "/bin/bash",
-                    Arguments = "-c \"" + cmd + '"',
+                    ArgumentList = { "-c", cmd },
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
                     CreateNoWindow = true
@@ -46,7 +45,7 @@ namespace CMAN
         }
 
         public static string CMD(this string cmd) {
-            var proc = new Process() {
+            using var proc = new Process() {
                 StartInfo = new ProcessStartInfo() {
                     FileName = "C:\\Windows\\System32" + '\\' + "cmd.exe",
                     Arguments = "/C \"" + cmd + '"',
@@ -67,13 +66,13 @@ namespace CMAN
         public static int getPID(this Server server) {
             try {
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) {
-                    var result = int.Parse(CMD($"netstat -ano -p udp | find \"*:*\" |find \":{server.Port}\"").Split(" ", StringSplitOptions.RemoveEmptyEntries).Last().Trim());
+                    var result = int.Parse(CMD($"netstat -ano -p udp | find \"*:*\" |find \":{server.Port} \"").Split(" ", StringSplitOptions.RemoveEmptyEntries).Last().Trim());
                     server.Logger.WriteVerbose("GETPID result is " + result.ToString());
                     return result;
                 } else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux)) {
                     // On Linux the last column looks like "1234/name", so the part before the
                     // slash is the id.
-                    var result = int.Parse(Bash($"netstat -lnup | grep \":{server.Port}\"").Trim().Split(" ", StringSplitOptions.RemoveEmptyEntries).Last().Trim().Split('/').First());
+                    var result = int.Parse(Bash($"netstat -lnup | grep \":{server.Port} \"").Trim().Split(" ", StringSplitOptions.RemoveEmptyEntries).Last().Trim().Split('/').First());
                     server.Logger.WriteVerbose("GETPID result is " + result.ToString());
                     return result;
                 }

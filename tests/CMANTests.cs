@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -83,11 +84,12 @@ public class CMANTests
         var remote = AddServer("192.0.2.1", 1, Server.Game.IW4, 0);
         var local = AddServer("127.0.0.1", 1, Server.Game.IW4, 0);
 
-        await Load(Job("* * * * * *", "!!echo shell-$((6*7))", true, null));
+        // The quoted words reach bash as they are written, spaces and all.
+        await Load(Job("* * * * * *", "!!echo \"shell  $((6*7))\"", true, null));
 
-        WaitFor(() => Log(local.EndPoint).Any(line => line.EndsWith("INFO shell-42\n")));
-        Assert.Contains(Log(0), line => line.EndsWith("INFO shell-42\n"));
-        Assert.DoesNotContain(Log(remote.EndPoint), line => line.Contains("shell-42"));
+        WaitFor(() => Log(local.EndPoint).Any(line => line.EndsWith("INFO shell  42\n")));
+        Assert.Contains(Log(0), line => line.EndsWith("INFO shell  42\n"));
+        Assert.DoesNotContain(Log(remote.EndPoint), line => line.Contains("shell  42"));
     }
 
     [Fact]
@@ -101,13 +103,35 @@ public class CMANTests
 
     [Fact]
     public async Task ProcessInfoNamesTheProcessHoldingTheServerPort() {
+        // Another process holds a longer port that starts with the server port's digits.
+        using var other = Process.Start(new ProcessStartInfo("perl", ["-MIO::Socket::IP", "-e",
+            "$s = IO::Socket::IP->new(LocalHost => '::1', Proto => 'udp') or die; $| = 1; print $s->sockport, qq(\\n); sleep 60"]) {
+            RedirectStandardOutput = true
+        });
+        var serverPort = int.Parse(other.StandardOutput.ReadLine()) / 10;
         // The test's own process stands for the game server's, holding its UDP port.
-        using var gameServer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        AddServer("127.0.0.1", ((IPEndPoint)gameServer.Client.LocalEndPoint).Port, Server.Game.IW4, 0);
+        using var gameServer = new UdpClient(new IPEndPoint(IPAddress.Loopback, serverPort));
+        AddServer("127.0.0.1", serverPort, Server.Game.IW4, 0);
+
+        try {
+            await Load(Job("* * * * * *", "@processinfo", true, null));
+
+            WaitFor(() => Log(0).Any(line => line.EndsWith($"has PID {Environment.ProcessId}")));
+            Assert.DoesNotContain(Log(0), line => line.EndsWith($"has PID {other.Id}"));
+        } finally {
+            other.Kill();
+        }
+    }
+
+    [Fact]
+    public async Task FailedTickIsLoggedAndTheJobFiresAgain() {
+        // A host that has not learned its external address makes the local check throw.
+        manager.ExternalIPAddress = null;
+        AddServer("127.0.0.1", 1, Server.Game.IW4, 0);
 
         await Load(Job("* * * * * *", "@processinfo", true, null));
 
-        WaitFor(() => Log(0).Any(line => line.EndsWith($"has PID {Environment.ProcessId}")));
+        WaitFor(() => Log(0).Count(line => line.StartsWith("[0] ERROR *TICK* failed")) >= 2);
     }
 
     [Fact]
