@@ -57,13 +57,12 @@ namespace CMAN
             var now = DateTime.Now;
             occurrence = crontab.GetNextOccurrence(now > occurrence ? now : occurrence);
             var nextOccurence = occurrence - now;
-            // An infinite period makes the timer fire once; Tick re-arms it with a new timer.
-            var interval = new TimeSpan(0, 0, 0, 0, -1);
             if (firstTick) {
                 manager.GetLogger(0).WriteInfo($"First tick for {this.ToString()} is in {nextOccurence.ToString()}");
                 firstTick = false;
             }
-            timer = new Timer(TryTick, new stateHelper() { caller = this }, nextOccurence, interval);
+            // An infinite period makes the timer fire once; Tick re-arms it with a new timer.
+            timer = new Timer(TryTick, new stateHelper() { caller = this }, nextOccurence, Timeout.InfiniteTimeSpan);
         }
 
         /// <summary>
