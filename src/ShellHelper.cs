@@ -47,7 +47,7 @@ namespace CMAN
         public static string CMD(this string cmd) {
             using var proc = new Process() {
                 StartInfo = new ProcessStartInfo() {
-                    FileName = "C:\\Windows\\System32" + '\\' + "cmd.exe",
+                    FileName = "C:\\Windows\\System32\\cmd.exe",
                     Arguments = "/C \"" + cmd + '"',
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
