@@ -103,25 +103,25 @@ namespace CMAN
                 manager.GetLogger(0).WriteInfo($"INVOKING {servers.Count} SERVERS.");
             }
 
-            foreach (var v in servers) {
+            foreach (var server in servers) {
                 // Runs when players are ignored or the server currently has no clients.
-                if (_this.ignorePlayers || v.ClientNum == 0) {
+                if (_this.ignorePlayers || server.ClientNum == 0) {
                     var msg = $"Executing \"{_this.gameCMD}\"";
-                    manager.GetLogger(0).WriteInfo($"{msg} on server {v.EndPoint}!");
-                    manager.GetLogger(v.EndPoint).WriteInfo(msg + '!');
+                    manager.GetLogger(0).WriteInfo($"{msg} on server {server.EndPoint}!");
+                    manager.GetLogger(server.EndPoint).WriteInfo(msg + '!');
                     // A leading "@" selects a built-in process action, run only for servers on
                     // this machine.
                     if (_this.gameCMD.StartsWith("@")) {
-                        if (v.isLocal()) {
+                        if (server.isLocal()) {
                             string builtInCMD = _this.gameCMD.Substring(1).ToLower();
                             switch (builtInCMD) {
                                 case "processinfo":
-                                    ServerProcessInfo(v, manager);
+                                    ServerProcessInfo(server, manager);
                                     // Here continue moves to the next server, since it is the
                                     // enclosing foreach loop that it targets.
                                     continue;
                                 case "kill":
-                                    ServerProcessKill(v, manager);
+                                    ServerProcessKill(server, manager);
                                     continue;
                                 default:
                                     manager.GetLogger(0).WriteError("Unkown built in command $" + builtInCMD);
@@ -129,15 +129,15 @@ namespace CMAN
                             }
                         }
                     } else if (_this.gameCMD.StartsWith("!!")) {
-                        if (v.isLocal()) {
-                            string cmdResult = _this.gameCMD.Substring(2).Replace("{PID}", v.getPID().ToString()).ExecuteOnShell();
+                        if (server.isLocal()) {
+                            string cmdResult = _this.gameCMD.Substring(2).Replace("{PID}", server.getPID().ToString()).ExecuteOnShell();
                             manager.GetLogger(0).WriteInfo(cmdResult ?? "");
-                            manager.GetLogger(v.EndPoint).WriteInfo(cmdResult ?? "");
+                            manager.GetLogger(server.EndPoint).WriteInfo(cmdResult ?? "");
                         }
                     } else {
                         // Sends the text as a game command without awaiting it, so the tick is
                         // never blocked by it.
-                        _= Utilities.ExecuteCommandAsync(v, _this.gameCMD);
+                        _= Utilities.ExecuteCommandAsync(server, _this.gameCMD);
                     }
                 }
             }
